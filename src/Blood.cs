@@ -39,7 +39,7 @@ namespace NoGore
 			Action<Func<MethodInfo>, HarmonyMethod> patchWeapon = (find, pre) => {
 				try {
 					harmony.Patch (find (), prefix: pre, postfix: postfix);
-				} catch (System.Exception e) {
+				} catch (Exception e) {
 					missing.Add (e.Message);
 				}
 			};
@@ -68,7 +68,7 @@ namespace NoGore
 			Action<Func<MethodInfo>, Type, string[]> swapOnSpawn = (find, type, fields) => {
 				try {
 					SwapOnSpawn (harmony, find (), type, fields);
-				} catch (System.Exception e) {
+				} catch (Exception e) {
 					missing.Add (e.Message);
 				}
 			};
@@ -163,7 +163,7 @@ namespace NoGore
 				foreach (var field in SpawnFields[__originalMethod]) {
 					field (__instance) = placeholder;
 				}
-			} catch (System.Exception e) {
+			} catch (Exception e) {
 				NoGorePlugin.LogErrorOnce (e);
 			}
 		}
